@@ -422,12 +422,19 @@ namespace CheckTiM
             } catch { }
         }
 
+        // Servicio del Programador de tareas: en Windows la clase COM; fuera de Windows, donde no existe, su sustituto de stubs/TaskScheduler
+        private static dynamic CrearProgramador()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return new TaskSchedulerStub.ScheduleService();
+            Type tType = Type.GetTypeFromProgID("Schedule.Service");
+            return Activator.CreateInstance(tType);
+        }
+
         public static void LimpiarTareasCheckTiM()
         {
             try
             {
-                Type tType = Type.GetTypeFromProgID("Schedule.Service");
-                dynamic scheduler = Activator.CreateInstance(tType);
+                dynamic scheduler = CrearProgramador();
                 scheduler.Connect();
                 dynamic folder = scheduler.GetFolder("\\CheckTiM");
                 dynamic tasks = folder.GetTasks(1);
@@ -440,8 +447,7 @@ namespace CheckTiM
 
         private void RegistrarTareaCOM(string nombre, int diasMask, int intervaloSemanas, DateTime fechaInicio, DateTime fechaFin, bool usarFin)
         {
-            Type tType = Type.GetTypeFromProgID("Schedule.Service");
-            dynamic scheduler = Activator.CreateInstance(tType);
+            dynamic scheduler = CrearProgramador();
             scheduler.Connect();
 
             dynamic rootFolder = scheduler.GetFolder("\\");
@@ -790,8 +796,7 @@ namespace CheckTiM
                 {
                     LimpiarTareasCheckTiM();
                     try {
-                        Type tType = Type.GetTypeFromProgID("Schedule.Service");
-                        dynamic scheduler = Activator.CreateInstance(tType);
+                        dynamic scheduler = CrearProgramador();
                         scheduler.Connect();
                         scheduler.GetFolder("\\").DeleteFolder("CheckTiM", 0);
                     } catch { }
