@@ -65,12 +65,26 @@ namespace CheckTiM.Tests
                     MainForm f = Application.OpenForms.OfType<MainForm>().FirstOrDefault(x => x.Visible);
                     if (f == null) return;
                     t.Stop();
-                    try { guion(f); } catch (Exception ex) { error = ex; }
+                    try { guion(f); } catch (Exception ex) { error = error ?? ex; }
                     if (!f.IsDisposed && f.Visible) { Responder("Cambios sin guardar", "No"); Pulsar(f, "Salir"); }
                 };
+                // Un diálogo que nadie contesta se cierra, y la prueba falla
+                List<Form> vistos = new List<Form>();
+                System.Windows.Forms.Timer vigia = new System.Windows.Forms.Timer { Interval = 3000 };
+                vigia.Tick += (s, e) =>
+                {
+                    foreach (Form dlg in Application.OpenForms.Cast<Form>().Where(x => !(x is MainForm) && x.Visible).ToList())
+                    {
+                        if (!vistos.Contains(dlg)) { vistos.Add(dlg); continue; }
+                        error = error ?? new Exception("Diálogo sin contestar: " + dlg.Text);
+                        dlg.Close();
+                    }
+                };
                 t.Start();
+                vigia.Start();
                 try { Main(); } catch (Exception ex) { error = error ?? ex; }
                 t.Dispose();
+                vigia.Dispose();
                 foreach (Aviso a in Pendientes) a.Temporizador.Dispose();
                 Pendientes.Clear();
                 hecho.Set();
