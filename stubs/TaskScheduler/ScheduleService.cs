@@ -39,8 +39,9 @@ namespace TaskSchedulerStub
 
         public TaskFolder CreateFolder(string nombre, string sddl)
         {
-            Directory.CreateDirectory(Path.Combine(Dir, nombre));
-            return new TaskFolder(Path.Combine(Dir, nombre));
+            string sub = Path.Combine(Dir, nombre);
+            Directory.CreateDirectory(sub);
+            return new TaskFolder(sub);
         }
 
         // Como el servicio real, no borra una carpeta que aún tiene tareas

@@ -35,9 +35,10 @@ namespace CheckTiM.Tests
                 exito = Guardar(f);
             });
             Assert.Contains("(2 alarmas creadas)", exito.Texto);
-            Assert.Equal(new[] { "CheckTiM_Alarma_1", "CheckTiM_Alarma_2" }, new SortedSet<string>(Tareas().Keys));
+            var tareas = Tareas();
+            Assert.Equal(new[] { "CheckTiM_Alarma_1", "CheckTiM_Alarma_2" }, new SortedSet<string>(tareas.Keys));
             Assert.Equal(new SortedSet<string> { Alarma(62, 1, LunesActual.AddHours(7).AddMinutes(55)), Alarma(62, 1, LunesActual.AddHours(14).AddMinutes(55)) }, Alarmas());
-            foreach (var t in Tareas().Values)
+            foreach (var t in tareas.Values)
             {
                 Assert.Equal(Process.GetCurrentProcess().MainModule.FileName, t["Path"]);
                 Assert.Equal("--alarma", t["Arguments"]);
