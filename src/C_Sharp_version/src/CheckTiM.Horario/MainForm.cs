@@ -655,6 +655,12 @@ namespace CheckTiM
                                 targetDow = (d + 1) % 7;
                                 if (d == 6 && intervalo > 1) weekShift = 1;
                             }
+                            // La alarma de un fichaje entre las 00:00 y las 00:04 suena el día anterior
+                            if (horaObj.AddMinutes(-5).Date < horaObj.Date)
+                            {
+                                targetDow = (targetDow + 6) % 7;
+                                if (targetDow == 6 && intervalo > 1) weekShift--;
+                            }
 
                             string k = weekShift + "|" + valStr;
                             if (!mapaBits.ContainsKey(k)) mapaBits[k] = 0;
@@ -701,9 +707,9 @@ namespace CheckTiM
                         }
                     }
                     DateTime initVerano = hoy > vIni ? currentMonday : vIni;
-                    registrarClave("Verano", 1, initVerano, vFin, true);
+                    if (hoy <= vFin) registrarClave("Verano", 1, initVerano, vFin, true);
 
-                    DateTime nextMonReg = vFin.AddDays(1);
+                    DateTime nextMonReg = hoy > vFin ? currentMonday : vFin.AddDays(1);
                     for (int w = 0; w < numSemanas; w++)
                     {
                         DateTime monFinal = nextMonReg.AddDays(7 * w);

@@ -69,15 +69,30 @@ namespace CheckTiM.Tests
                 Alarma(2, 1, fin.AddDays(1).AddHours(7).AddMinutes(55)) }, Alarmas());
 
             File.Delete(ConfigFile);
-            // Rotativo de 2 semanas: cada semana empieza en su lunes y se repite cada 2; la salida del domingo noche cae en la semana siguiente
+            // Verano ya pasado: no da alarmas de verano y el horario normal empieza esta semana
+            Ejecutar(f =>
+            {
+                Dia(f, "Sem1", 0, "08:00", "15:00");
+                Verano(f, DateTime.Now.Date.AddDays(-60), DateTime.Now.Date.AddDays(-20));
+                Dia(f, "Verano", 0, "07:00", "14:00");
+                Guardar(f);
+            });
+            Assert.Equal(new SortedSet<string> { Alarma(2, 1, l.AddHours(7).AddMinutes(55)), Alarma(2, 1, l.AddHours(14).AddMinutes(55)) }, Alarmas());
+
+            File.Delete(ConfigFile);
+            // Rotativo de 2 semanas: cada semana empieza en su lunes y se repite cada 2; la salida del domingo noche cae en la semana siguiente,
+            // y la alarma de la entrada del lunes a las 00:02, en el domingo de la semana anterior
             Ejecutar(f =>
             {
                 Campo<ComboBox>(f, "CmbModalidad").SelectedIndex = 1;
                 Dia(f, "Sem1", 0, "08:00", "15:00");
+                Dia(f, "Sem2", 0, "00:02", "08:00");
                 Dia(f, "Sem2", 6, "22:00", "06:00");
                 Guardar(f);
             });
             Assert.Equal(new SortedSet<string> {
+                Alarma(1, 2, l.AddHours(23).AddMinutes(57)),
+                Alarma(2, 2, l.AddDays(7).AddHours(7).AddMinutes(55)),
                 Alarma(1, 2, l.AddDays(7).AddHours(21).AddMinutes(55)),
                 Alarma(2, 2, l.AddHours(7).AddMinutes(55)),
                 Alarma(2, 2, l.AddHours(14).AddMinutes(55)),
