@@ -208,15 +208,15 @@ namespace CheckTiM
 
                 // Acción de aviso dinámico de Turno de Noche encapsulada directamente en la fila
                 Action actualizarAvisoNoche = () => {
-                    bool esPartidaMode = CmbJornada.SelectedIndex == 1;
+                    bool esPartida = CmbJornada.SelectedIndex == 1;
                     string e = cajas[0].Text.Trim();
                     string s = cajas[1].Text.Trim();
-                    Regex hr = new Regex(@"^([01]\d|2[0-3]):[0-5]\d$");
-                    if (!esPartidaMode && chk.Checked && hr.IsMatch(e) && hr.IsMatch(s))
+                    Regex reHora = new Regex(@"^([01]\d|2[0-3]):[0-5]\d$");
+                    if (!esPartida && chk.Checked && reHora.IsMatch(e) && reHora.IsMatch(s))
                     {
-                        DateTime st = DateTime.ParseExact(e, "HH:mm", null);
-                        DateTime sf = DateTime.ParseExact(s, "HH:mm", null);
-                        lblNoche.Visible = sf < st;
+                        DateTime horaEnt = DateTime.ParseExact(e, "HH:mm", null);
+                        DateTime horaSal = DateTime.ParseExact(s, "HH:mm", null);
+                        lblNoche.Visible = horaSal < horaEnt;
                     }
                     else lblNoche.Visible = false;
                 };
@@ -237,7 +237,7 @@ namespace CheckTiM
 
         private void AbrirDialogoCopiar(string claveTab)
         {
-            var c = ControlesCuadricula[claveTab];
+            var filas = ControlesCuadricula[claveTab];
             using (Form dlg = new Form())
             {
                 dlg.Text = "Copiar horario a otros días";
@@ -247,18 +247,18 @@ namespace CheckTiM
                 dlg.MaximizeBox = false; dlg.MinimizeBox = false;
                 if (this.Icon != null) dlg.Icon = this.Icon;
 
-                Label l1 = new Label { Text = "1. Selecciona el día de origen (a copiar):", Font = FontBold, Location = new Point(20, 15), Size = new Size(290, 20) };
-                dlg.Controls.Add(l1);
+                Label lblOrigen = new Label { Text = "1. Selecciona el día de origen (a copiar):", Font = FontBold, Location = new Point(20, 15), Size = new Size(290, 20) };
+                dlg.Controls.Add(lblOrigen);
                 ComboBox cmbOrig = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(20, 40), Size = new Size(280, 24) };
                 cmbOrig.Items.AddRange(DiasSemana);
                 dlg.Controls.Add(cmbOrig);
 
                 int selOrig = 0;
-                for (int i = 0; i < 7; i++) { if (c[i].Chk.Checked) { selOrig = i; break; } }
+                for (int i = 0; i < 7; i++) { if (filas[i].Chk.Checked) { selOrig = i; break; } }
                 cmbOrig.SelectedIndex = selOrig;
 
-                Label l2 = new Label { Text = "2. Marca los días de destino:", Font = FontBold, Location = new Point(20, 80), Size = new Size(290, 20) };
-                dlg.Controls.Add(l2);
+                Label lblDestino = new Label { Text = "2. Marca los días de destino:", Font = FontBold, Location = new Point(20, 80), Size = new Size(290, 20) };
+                dlg.Controls.Add(lblDestino);
 
                 CheckBox chkTodos = new CheckBox { Text = "Seleccionar todos los días", Font = FontBold, ForeColor = Color.FromArgb(0, 102, 204), Location = new Point(20, 105), Size = new Size(250, 22) };
                 dlg.Controls.Add(chkTodos);
@@ -290,8 +290,8 @@ namespace CheckTiM
                     {
                         if (chksDest[i].Checked && i != sel)
                         {
-                            c[i].Chk.Checked = c[sel].Chk.Checked;
-                            for (int j = 0; j < 4; j++) c[i].Txt[j].Text = c[sel].Txt[j].Text;
+                            filas[i].Chk.Checked = filas[sel].Chk.Checked;
+                            for (int j = 0; j < 4; j++) filas[i].Txt[j].Text = filas[sel].Txt[j].Text;
                         }
                     }
                     dlg.Close();
@@ -579,13 +579,13 @@ namespace CheckTiM
 
             // --- Validación estricta de formato HH:MM en los tiempos ---
             Regex reHora = new Regex(@"^([01]\d|2[0-3]):[0-5]\d$");
-            List<string> todosLasClaves = new List<string>(claveTabs);
-            if (ChkVerano.Checked) todosLasClaves.Add("Verano");
+            List<string> todasLasClaves = new List<string>(claveTabs);
+            if (ChkVerano.Checked) todasLasClaves.Add("Verano");
 
-            foreach (var clave in todosLasClaves)
+            foreach (var clave in todasLasClaves)
             {
                 bool esVerano = (clave == "Verano");
-                string tabName = ObtenerNombrePestana(clave);
+                string nombreTab = ObtenerNombrePestana(clave);
                 foreach (var c in ControlesCuadricula[clave])
                 {
                     if (!c.Chk.Checked) continue;
@@ -597,14 +597,14 @@ namespace CheckTiM
                         if (i < 2 && !reHora.IsMatch(val))
                         {
                             Tabs.SelectedTab = ObtenerTabPage(clave);
-                            MostrarAviso(string.Format("Revisa la hora '{0}' en {1} ({2}). Usa formato HH:MM (ej: 08:00).", val, c.DiaEs, tabName), "Error de formato", MessageBoxIcon.Warning);
+                            MostrarAviso(string.Format("Revisa la hora '{0}' en {1} ({2}). Usa formato HH:MM (ej: 08:00).", val, c.DiaEs, nombreTab), "Error de formato", MessageBoxIcon.Warning);
                             return false;
                         }
                         // Columnas del turno tarde
                         if (i >= 2 && esPartida && !esVerano && val != "" && !reHora.IsMatch(val))
                         {
                             Tabs.SelectedTab = ObtenerTabPage(clave);
-                            MostrarAviso(string.Format("Revisa la hora de tarde '{0}' en {1} ({2}). Usa formato HH:MM o déjalo vacío.", val, c.DiaEs, tabName), "Error de formato", MessageBoxIcon.Warning);
+                            MostrarAviso(string.Format("Revisa la hora de tarde '{0}' en {1} ({2}). Usa formato HH:MM o déjalo vacío.", val, c.DiaEs, nombreTab), "Error de formato", MessageBoxIcon.Warning);
                             return false;
                         }
                     }
@@ -728,20 +728,20 @@ namespace CheckTiM
                 };
 
                 string[] todos = { "Sem1", "Sem2", "Sem3", "Verano" };
-                foreach (var cc in todos)
+                foreach (var clave in todos)
                 {
                     List<DaySchedule> schedList = new List<DaySchedule>();
-                    for (int dd = 0; dd < 7; dd++)
+                    for (int i = 0; i < 7; i++)
                     {
-                        DaySchedule ds = new DaySchedule { Activo = ControlesCuadricula[cc][dd].Chk.Checked, Horas = new List<string>() };
-                        foreach (var m in ControlesCuadricula[cc][dd].Txt)
+                        DaySchedule ds = new DaySchedule { Activo = ControlesCuadricula[clave][i].Chk.Checked, Horas = new List<string>() };
+                        foreach (var m in ControlesCuadricula[clave][i].Txt)
                         {
                             string hVal = m.Text.Trim(); if (hVal == ":") hVal = "";
                             ds.Horas.Add(hVal);
                         }
                         schedList.Add(ds);
                     }
-                    data.Horarios[cc] = schedList;
+                    data.Horarios[clave] = schedList;
                 }
 
                 if (!Directory.Exists(TargetDir)) Directory.CreateDirectory(TargetDir);
