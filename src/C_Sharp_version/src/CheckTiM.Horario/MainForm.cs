@@ -119,7 +119,7 @@ namespace CheckTiM
             };
             Controls.Add(lblNotas);
 
-            // Botones ajustados y espaciados
+            // Botones
             Button btnLimpiar = new Button { Text = "Borrar programaciones anteriores", Font = FontBold, BackColor = Color.FromArgb(200, 50, 50), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Location = new Point(20, 592), Size = new Size(235, 34) };
             btnLimpiar.Click += BtnBorrarTodo_Click;
             Controls.Add(btnLimpiar);
@@ -206,7 +206,7 @@ namespace CheckTiM
                 Label lblNoche = new Label { Text = "(Salida día siguiente)", ForeColor = Color.FromArgb(0, 102, 204), Font = FontItalic, Location = new Point(310, y + 1), Size = new Size(145, 20), Visible = false };
                 tab.Controls.Add(lblNoche);
 
-                // Acción de aviso dinámico de Turno de Noche encapsulada directamente en la fila
+                // Aviso dinámico de Turno de Noche de la fila
                 Action actualizarAvisoNoche = () => {
                     bool esPartida = CmbJornada.SelectedIndex == 1;
                     string e = cajas[0].Text.Trim();
@@ -626,8 +626,7 @@ namespace CheckTiM
                 ContadorAlarmas = 1;
 
                 DateTime hoy = DateTime.Now.Date;
-                int hoyDow = (int)hoy.DayOfWeek;
-                int hoyWeekday = (hoyDow + 6) % 7;
+                int hoyWeekday = ((int)hoy.DayOfWeek + 6) % 7;
                 DateTime currentMonday = hoy.AddDays(-hoyWeekday);
 
                 Action<string, int, DateTime, DateTime, bool> registrarClave = (clave, intervalo, baseLunes, limiteFin, tieneFin) => {
@@ -664,7 +663,7 @@ namespace CheckTiM
 
                             string k = weekShift + "|" + valStr;
                             if (!mapaBits.ContainsKey(k)) mapaBits[k] = 0;
-                            mapaBits[k] = (mapaBits[k] | bitDias[targetDow]);
+                            mapaBits[k] |= bitDias[targetDow];
                         }
                     }
 
@@ -675,11 +674,8 @@ namespace CheckTiM
                         string baseHoraStr = parts[1];
                         int bitsAcum = entry.Value;
 
-                        DateTime hObj = DateTime.ParseExact(baseHoraStr, "HH:mm", null);
-                        DateTime horaAlarma = hObj.AddMinutes(-5);
-                        DateTime monAlarma = baseLunes.AddDays(7 * wShift);
-                        monAlarma = monAlarma.AddHours(horaAlarma.Hour);
-                        DateTime fechaIni = monAlarma.AddMinutes(horaAlarma.Minute);
+                        DateTime horaAlarma = DateTime.ParseExact(baseHoraStr, "HH:mm", null).AddMinutes(-5);
+                        DateTime fechaIni = baseLunes.AddDays(7 * wShift).AddHours(horaAlarma.Hour).AddMinutes(horaAlarma.Minute);
 
                         RegistrarTareaCOM("CheckTiM_Alarma_" + ContadorAlarmas, bitsAcum, intervalo, fechaIni, limiteFin, tieneFin);
                         ContadorAlarmas++;
